@@ -59,7 +59,7 @@ namespace ComponentSpace.SAML2.Assertions
 {
     public class AttributeValue
     {
-        public String Data;
+        public Object Data;
     }
 
     public class SAMLAttribute
